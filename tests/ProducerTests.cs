@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using SolviVik;
+using Xunit;
+
+// Each run starts the built program as its own process (Worker keeps its settings in static fields)
+// in a fresh working directory, and reads its console and the stand-in's outbox.log.
+// A record's fields: mode, call, key, file path, file size, message.
+public class ProducerTests
+{
+    static string NewDir() => Directory.CreateTempSubdirectory("producer").FullName;
+
+    static string[][] Records(string dir)
+    {
+        string log = Path.Combine(dir, "outbox.log");
+        return File.Exists(log) ? File.ReadAllLines(log).Select(l => l.Split('\t')).ToArray() : new string[0][];
+    }
+
+    static (string output, int exit, string[][] records) Run(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TestProducer.dll"));
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (output, process.ExitCode, Records(dir));
+    }
+
+    [Fact]
+    public void Json_sends_a_generated_message_each_round()
+    {
+        var (output, exit, records) = Run(NewDir(), "2", "0", "1", "8", "10", "0");
+        Assert.Equal(0, exit);
+        Assert.Contains("get_version: torrovio_producer", output);
+        Assert.Equal(2, records.Length);
+        Assert.All(records, r => Assert.Equal(new[] { "test", "send_msg", "TestProducer_C#" }, r.Take(3)));
+        Assert.Matches("\"seed\" : \"\\d+/1\", \"message\" : \"XXXXXXXX\"", records[0][5]);
+        Assert.Matches("\"seed\" : \"\\d+/2\"", records[1][5]);
+    }
+
+    [Fact]
+    public void Threads_run_their_rounds_and_log_slow_rounds()
+    {
+        var (output, _, records) = Run(NewDir(), "2", "0", "2", "8", "0", "0");
+        Assert.Equal(4, records.Length);
+        Assert.Equal(2, records.Select(r => Regex.Match(r[5], "\"thread_id\" : (\\d+)").Groups[1].Value).Distinct().Count());
+        Assert.Equal(4, Regex.Matches(output, @"\(\d+\) rnds: [12], ret: 0, elapsed: \d+").Count);
+    }
+
+    [Fact]
+    public void Ts_msg_sends_the_message_keyed_by_the_device_id()
+    {
+        var (_, _, records) = Run(NewDir(), "1", "0", "1", "8", "10", "3");
+        Assert.Equal("send_ts_msg", Assert.Single(records)[1]);
+        Assert.Equal("TestProducer_C#", records[0][2]);
+        Assert.Contains("\"seed\"", records[0][5]);
+    }
+
+    [Fact]
+    public void A_topic_selects_live_mode()
+    {
+        var (output, _, records) = Run(NewDir(), "1", "0", "1", "8", "10", "0", "false", "mytopic");
+        Assert.Contains("is_test: False", output);
+        Assert.Equal("live", Assert.Single(records)[0]);
+    }
+
+    [Fact]
+    public void Destroy_ends_the_library_after_the_threads()
+    {
+        var (output, exit, records) = Run(NewDir(), "1", "0", "1", "8", "10", "0", "true");
+        Assert.Equal(0, exit);
+        Assert.Single(records);
+        Assert.EndsWith("destroy, ret: 0", output.TrimEnd());
+    }
+
+    [Fact]
+    public void Size_zero_sends_nothing_and_logs_each_failed_round()
+    {
+        var (output, _, records) = Run(NewDir(), "2", "0", "1", "0", "10", "0");
+        Assert.Empty(records);
+        Assert.Equal(2, Regex.Matches(output, @"rnds: [12], ret: [1-9]").Count);
+    }
+
+    [Fact]
+    public void Send_m2m_data_delivers_the_file_and_data()
+    {
+        string dir = NewDir();
+        string file = Path.Combine(dir, "m2m.bin");
+        File.WriteAllText(file, "12345678");
+        Directory.SetCurrentDirectory(dir);
+        Assert.Equal(0, TorrovioProducer.initialize(true));
+        Assert.Equal(0, TorrovioProducer.set_deviceid("device"));
+        Assert.Equal(0, TorrovioProducer.send_m2m_data(file, "m2m"));
+        Assert.Equal(0, TorrovioProducer.destroy());
+        Assert.Equal(new[] { "test", "send_m2m_data", "device", file, "8", "m2m" }, Assert.Single(Records(dir)));
+    }
+}
