@@ -11,7 +11,16 @@ using Xunit;
 // A record's fields: mode, call, key, file path, file size, message.
 public class ProducerTests
 {
-    static string NewDir() => Directory.CreateTempSubdirectory("producer").FullName;
+    static string NewDir(string data_folder = null)
+    {
+        string dir = Directory.CreateTempSubdirectory("producer").FullName;
+        if (data_folder != null) {
+            File.WriteAllText(Path.Combine(dir, "server_conf.ini"), "[logger]\nfile_path=" + data_folder + "\n");
+            Directory.CreateDirectory(Path.Combine(dir, "raw"));
+            File.WriteAllText(Path.Combine(dir, "raw", "a.txt"), "hello");
+        }
+        return dir;
+    }
 
     static string[][] Records(string dir)
     {
@@ -83,6 +92,34 @@ public class ProducerTests
         var (output, _, records) = Run(NewDir(), "2", "0", "1", "0", "10", "0");
         Assert.Empty(records);
         Assert.Equal(2, Regex.Matches(output, @"rnds: [12], ret: [1-9]").Count);
+    }
+
+    [Fact]
+    public void File_copies_the_first_data_file_and_sends_the_copy()
+    {
+        string dir = NewDir("raw");
+        var (output, _, records) = Run(dir, "1", "0", "1", "8", "10", "1");
+        Assert.DoesNotContain("Exception", output);
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "raw", "a1.txt")));
+        Assert.Equal(new[] { "send_file", "TestProducer_C#", Path.Combine(dir, "raw", "a1.txt"), "5", "" }, Assert.Single(records).Skip(1));
+    }
+
+    [Fact]
+    public void Ts_data_sends_the_copy_with_the_message()
+    {
+        string dir = NewDir("raw");
+        var (_, _, records) = Run(dir, "1", "0", "1", "8", "10", "2");
+        Assert.Equal(new[] { "send_ts_data", "TestProducer_C#", Path.Combine(dir, "raw", "a1.txt"), "5" }, Assert.Single(records).Skip(1).Take(4));
+        Assert.Contains("\"message\" : \"XXXXXXXX\"", records[0][5]);
+    }
+
+    [Fact]
+    public void A_missing_data_folder_is_reported_and_nothing_is_sent()
+    {
+        var (output, exit, records) = Run(NewDir("missing"), "1", "0", "1", "8", "10", "1", "true");
+        Assert.Contains("could not be accessed", output);
+        Assert.Empty(records);
+        Assert.Contains("destroy, ret: 0", output);
     }
 
     [Fact]
