@@ -32,25 +32,32 @@ int set_deviceid(const char *id)
     return 0;
 }
 
+/* 0 while a session is open, else why there is none */
+static int session_error(void)
+{
+    if (session == TEST || session == LIVE)
+        return 0;
+    return session == NONE ? NOT_INITIALIZED : DESTROYED;
+}
+
 int destroy(void)
 {
-    if (session != TEST && session != LIVE)
-        return session == NONE ? NOT_INITIALIZED : DESTROYED;
-    session = ENDED;
-    return 0;
+    int ret = session_error();
+    if (ret == 0)
+        session = ENDED;
+    return ret;
 }
 
 /* path and text are required when the call takes them (uses_path, uses_text) */
 static int deliver(const char *call, const char *key, int uses_path, const char *path, int uses_text, const char *text)
 {
     char size[32] = "";
-    int ret = 0;
+    int ret;
     if ((uses_path && (!path || !*path)) || (uses_text && (!text || !*text)))
         return NO_DATA;
     pthread_mutex_lock(&lock);
-    if (session != TEST && session != LIVE)
-        ret = session == NONE ? NOT_INITIALIZED : DESTROYED;
-    else if (uses_path) {
+    ret = session_error();
+    if (ret == 0 && uses_path) {
         FILE *f = fopen(path, "rb");
         if (!f || fseek(f, 0, SEEK_END) != 0)
             ret = FILE_UNREADABLE;
