@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
+using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using SolviVik;
 
@@ -56,6 +57,7 @@ namespace TestProducer {
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string generate_file(int ctr) {
             string file_dir = ReadValue("logger", "file_path", ".\\server_conf.ini", ".\\raw");
             FullDirList(new DirectoryInfo(file_dir), "*");
@@ -64,7 +66,8 @@ namespace TestProducer {
             string file = Path.GetFileNameWithoutExtension (file_path);
             string ext = Path.GetExtension(file_path);
             string out_path = dir + "/" + file + ctr.ToString () + ext;
-            File.Copy(file_path, out_path, true);
+            File.Copy(file_path, out_path + ".tmp", true);
+            File.Move(out_path + ".tmp", out_path, true);
             files.Clear();
             return out_path;
         }

@@ -102,6 +102,11 @@ public class ProducerTests : IDisposable
         Assert.DoesNotContain("Exception", output);
         Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "raw", "a1.txt")));
         Assert.Equal(new[] { "send_file", "TestProducer_C#", Path.Combine(dir, "raw", "a1.txt"), "5", "" }, Assert.Single(records).Skip(1));
+        // threads share the data folder: no round fails and each sends a whole copy
+        (output, _, records) = Run("5", "0", "8", "8", "1000", "1");
+        Assert.DoesNotContain("Exception", output);
+        Assert.Equal(41, records.Length);
+        Assert.All(records, r => Assert.Equal("5", r[4]));
     }
 
     [Fact]
