@@ -83,7 +83,7 @@ namespace TestProducer {
                     + "\"create_date\" : {\"$date\": REPLACE_TS}}";
 
             msg = msg.Replace ("REPLACE_TIME", DateTime.Now.ToString ("yyyy-MM-dd HH:mm:ss.ff"));
-            msg = msg.Replace ("REPLACE_TS", ((DateTime.UtcNow - new DateTime(1970, 1, 1)).Ticks / 10000L).ToString ());
+            msg = msg.Replace ("REPLACE_TS", ((DateTime.UtcNow - new DateTime(1970, 1, 1)).Ticks / TimeSpan.TicksPerMillisecond).ToString ());
             msg = msg.Replace ("REPLACE_ID", Thread.CurrentThread.ManagedThreadId.ToString ());
             msg = msg.Replace ("REPLACE_SEED", Thread.CurrentThread.ManagedThreadId.ToString () + "/" + ctr.ToString ());
 
