@@ -107,33 +107,22 @@ namespace TestProducer {
 
                     switch (data_source) {
                         case source.JSON: {
-                                {
-                                    ret = TorrovioProducer.send_msg(generate_log(ctr, garbage), device_id);
-                                }
+                                ret = TorrovioProducer.send_msg(generate_log(ctr, garbage), device_id);
                                 break;
                             }
                         case source.FILE: {
-                                {
-                                    ret = TorrovioProducer.send_file(generate_file(ctr), device_id);
-                                }
+                                ret = TorrovioProducer.send_file(generate_file(ctr), device_id);
                                 break;
                             }
 
                         case source.TS_DATA: {
-                                {
-                                    var path = generate_file(ctr);
-                                    var msg = generate_log(ctr, garbage);
-                                    ret = TorrovioProducer.send_ts_data(path, msg);
-                                }
+                                ret = TorrovioProducer.send_ts_data(generate_file(ctr), generate_log(ctr, garbage));
                                 break;
                             }
                         case source.TS_MSG: {
-                            {
-                                var msg = generate_log(ctr, garbage);
-                                ret = TorrovioProducer.send_ts_msg(msg);
+                                ret = TorrovioProducer.send_ts_msg(generate_log(ctr, garbage));
+                                break;
                             }
-                            break;
-                        }
                     }
 
                     long elapsed_ms = sw.ElapsedMilliseconds;
